@@ -1,4 +1,3 @@
-using NAudio.Lame;
 using NAudio.Wave;
 using Microsoft.Data.Sqlite;
 using System;
@@ -19,8 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using TaskCancelability;
-using DalleRio.Workflow;
 using WaveFile = TagLib.File;
 
 namespace DalleRio;
@@ -161,9 +158,10 @@ public partial class MainWindow : Window
         Window window=new(){Title="Radio Quabenix • MIC Ducking Settings",Owner=this,Width=550,Height=630,MinWidth=450,MinHeight=480,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=new SolidColorBrush(Color.FromRgb(11,26,45)),Foreground=SettingsVisuals.Foreground};
         SettingsVisuals.Apply(window,window.Title);
         duckSettingsWindow=window;
-        window.Closed+=(_,_)=>duckSettingsWindow=null;
         ScrollViewer scroller=new(){VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
         StackPanel stack=new(){Margin=new(20,16,20,20)};
+        DuckSettingsDialog dialog=new(){owner=this,stack=stack,window=window};
+        window.Closed+=dialog.OnClosed;
         ((ScrollViewer)((DockPanel)window.Content).Children[((DockPanel)window.Content).Children.Count-1]).Content=scroller;
         scroller.Content=stack;
         stack.Children.Add(new TextBlock{Text="MIC DUCKING",FontSize=20,FontWeight=FontWeights.Bold,Foreground=new SolidColorBrush(Color.FromRgb(57,215,255)),Margin=new(0,0,0,6)});
@@ -173,17 +171,18 @@ public partial class MainWindow : Window
         // The flag is raised while the sliders are built from current settings, so their initial
         // values are not treated as user edits.
         duckDialogLoading=true;
-        AddDuckSlider("Music reduction",0,100,settings.DuckReductionPercent,5,"%",v=>settings.DuckReductionPercent=v);
-        AddDuckSlider("Attack / fade down",0,4000,settings.DuckAttackMs,50,"ms",v=>settings.DuckAttackMs=v);
-        AddDuckSlider("Release / fade back",100,10000,settings.DuckReleaseMs,50,"ms",v=>settings.DuckReleaseMs=v);
-        AddDuckSlider("Voice hold",0,5000,settings.DuckHoldMs,50,"ms",v=>settings.DuckHoldMs=v);
-        AddDuckSlider("Voice threshold",-70,-10,settings.DuckThresholdDbfs,1,"dBFS",v=>settings.DuckThresholdDbfs=v);
+        dialog.AddSlider("Music reduction",0,100,settings.DuckReductionPercent,5,"%",v=>settings.DuckReductionPercent=v);
+        dialog.AddSlider("Attack / fade down",0,4000,settings.DuckAttackMs,50,"ms",v=>settings.DuckAttackMs=v);
+        dialog.AddSlider("Release / fade back",100,10000,settings.DuckReleaseMs,50,"ms",v=>settings.DuckReleaseMs=v);
+        dialog.AddSlider("Voice hold",0,5000,settings.DuckHoldMs,50,"ms",v=>settings.DuckHoldMs=v);
+        dialog.AddSlider("Voice threshold",-70,-10,settings.DuckThresholdDbfs,1,"dBFS",v=>settings.DuckThresholdDbfs=v);
         stack.Children.Add(new TextBlock{Text="Activation mode",Margin=new(0,16,0,5),Foreground=SettingsVisuals.Foreground});
         ComboBox mode=SettingsVisuals.Choice(new[]{"MIC ON","PTT","Voice Detection"},settings.DuckMode);
         stack.Children.Add(mode);
-        enabled.Checked+=(_,_)=>{settings.Ducking=true;ScheduleDuckSave();};
-        enabled.Unchecked+=(_,_)=>{settings.Ducking=false;ScheduleDuckSave();};
-        mode.SelectionChanged+=(_,_)=>{settings.DuckMode=SettingsVisuals.Value(mode);ScheduleDuckSave();};
+        dialog.mode=mode;
+        enabled.Checked+=dialog.OnEnabled;
+        enabled.Unchecked+=dialog.OnDisabled;
+        mode.SelectionChanged+=dialog.OnModeChanged;
         duckDialogLoading=false;
         Button close=SettingsVisuals.Button("CLOSE",false);close.HorizontalAlignment=System.Windows.HorizontalAlignment.Right;close.MinWidth=110;close.Click+=(_,_)=>window.Close();
         stack.Children.Add(close);

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using NAudio.Lame;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System;

@@ -1,6 +1,5 @@
 using Microsoft.Data.Sqlite;
 using to = System.TimeoutException;
-using NAudio.Lame;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System.Collections.Concurrent;
@@ -150,41 +149,19 @@ public partial class MainWindow : Window
         win.Content = panel;
         StudioWindowChrome.Wrap(win, "BROADCAST MONITOR");
         broadcastMonitorTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        var monitor = new BroadcastMonitor { status = status, owner = this, log = log };
         // Polls every 2 seconds on the dispatcher thread, so Refresh can read the UI controls
         // directly.
-        broadcastMonitorTimer.Tick += async (_, _) => await Refresh();
+        broadcastMonitorTimer.Tick += monitor.OnTick;
         broadcastMonitorTimer.Start();
         broadcastMonitorWindow = win;
         // Closing the window stops polling and clears the field, so the next open builds a new
         // window.
-        win.Closed += (_, _) => { broadcastMonitorTimer?.Stop(); broadcastMonitorWindow = null; };
+        win.Closed += monitor.OnClosed;
         // Fills the window once before it is shown instead of waiting 2 seconds for the first
         // tick.
-        _ = Refresh();
+        monitor.Refresh();
         win.Show();
-
-        async Task Refresh()
-        {
-            try
-            {
-                status.Text = isConnected
-                    ? $"Broadcasting to {settings.Host}:{settings.Port}{settings.MountPoint}"
-                    : "STUDIO / SAFE MODE — no public broadcast connection";
-                var streaming = StreamingButton.IsChecked == true;
-                var recording = RecordButton.IsChecked == true;
-                status.Foreground = streaming ? Brushes.LightGreen : Brushes.Gold;
-                log.Text = $"Internet stream OUT: {(streaming ? "ONLINE" : "OFF")}\r\nSound file recording: {(recording ? "ACTIVE" : "OFF")}\r\nCurrent track: {CurrentSong.Text}\r\nNext track: {NextSong.Text}";
-            }
-            catch (Exception ex)
-            {
-                status.Text = "Service check failed: " + ex.Message;
-                status.Foreground = Brushes.Salmon;
-                ReportHandledException(nameof(OpenBroadcastMonitor_Click), ex);
-                // The first failure stops polling. The window keeps the error text until it is
-                // reopened.
-                broadcastMonitorTimer?.Stop();
-            }
-        }
     }
 
     private void OpenClockTimers_Click(object sender, RoutedEventArgs e)

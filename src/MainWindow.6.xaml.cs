@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using NAudio.CoreAudioApi;
-using NAudio.Lame;
 using NAudio.Wave;
 using NAudio.Wave.Compression;
 using System;

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using BedLibraryItem = System.Windows.Controls.ListBoxItem;
 
 namespace DalleRio;
 
@@ -42,6 +43,7 @@ public partial class MainWindow
         Brush red = new SolidColorBrush(Color.FromRgb(135, 49, 68));
         Brush border = new SolidColorBrush(Color.FromRgb(39, 83, 125));
         Brush accent = new SolidColorBrush(Color.FromRgb(76, 220, 185));
+        var bed = new BedWindowBuilder { owner = this, white = (SolidColorBrush)white, panel = (SolidColorBrush)panel };
         var root = new StackPanel { Margin = new Thickness(18, 16, 18, 18) };
 
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 15) };
@@ -96,6 +98,7 @@ public partial class MainWindow
             Margin = new Thickness(0, 10, 0, 9),
             Padding = new Thickness(5)
         };
+        bed.library = library;
         library.MouseDoubleClick += (_, _) => { if (library.SelectedItem is BedLibraryItem item) SelectBedForPlayback(item); };
         PopulateBedLibrary();
         libraryCard.Children.Add(library);
@@ -252,7 +255,20 @@ public partial class MainWindow
         };
         bedWindow = window;
         window.Show();
+
+        // The window's parts are built by BedWindowBuilder; the library lists ListBoxItems tagged
+        // with their path.
+        TextBlock Label(string value, double size = 12, Brush? color = null, bool bold = false) => bed.Label(value, size, color, bold);
+        Border Card(UIElement child) => bed.Card(child);
+        Button MakeButton(string glyph, string label, Brush color, Action action) => bed.ActionButton(glyph, label, color, action);
+        void PopulateBedLibrary() => bed.RefreshLibrary();
+        void AddBeds() => bed.AddFiles();
+        void RemoveSelectedBed() => bed.RemoveSelected();
+        void SelectBedForPlayback(BedLibraryItem item) => bed.SelectBed((string)item.Tag);
     }
+
+    // mm:ss of a number of seconds, for the BED clock.
+    private static string Minutes(double seconds) => TimeSpan.FromSeconds(seconds).ToString(@"mm\:ss");
 
     private static void ApplyBedTheme(Window window, DependencyObject root)
     {

@@ -443,7 +443,7 @@ public partial class MainWindow : Window {
 
     private void DesktopMode_Click(object sender, RoutedEventArgs e) {
         // IsChecked is updated by WPF before Click.
-        DesktopModeMenu.IsChecked = true;
+        if (DesktopModeMenu.IsChecked) EnableDesktop(lastDesktopState); else DisableDesktop();
     }
     private void DesktopShowAll_Click(object sender, RoutedEventArgs e) {
         if (!desktopEnabled) return;

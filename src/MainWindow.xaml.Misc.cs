@@ -18,7 +18,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Shapes;
-using NAudio.Lame;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Microsoft.Data.Sqlite;
@@ -48,7 +47,7 @@ public partial class MainWindow
             // A zero-length clip shows an empty bar instead of dividing by zero; the clamp keeps
             // the bar in 0..1.
             display.Bar.Value = total > 0 ? Math.Clamp(current / total, 0, 1) : 0;
-            display.Remaining.Text = FormatJingleTime(current) + " / " + FormatJingleTime(total);
+            display.Time.Text = FormatJingleTime(current) + " / " + FormatJingleTime(total);
         }
     }
     /// <summary>

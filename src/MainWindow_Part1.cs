@@ -588,7 +588,7 @@ public partial class MainWindow : Window, IComponentConnector
     }
 
     /// <summary>
-    /// Shows the broadcast state and the tail of broadcast.log, refreshed by a timer.
+    /// Shows the broadcast state and the tail of the broadcast diagnostics log, refreshed by a timer.
     /// </summary>
     private sealed class BroadcastMonitor
     {
@@ -604,7 +604,7 @@ public partial class MainWindow : Window, IComponentConnector
             // refresh succeeds.
             try
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RadioStudio", "broadcast.log");
+                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RadioStudio", "broadcast-diagnostics.log");
                 if (File.Exists(path))
                 {
                     using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -616,7 +616,7 @@ public partial class MainWindow : Window, IComponentConnector
                 }
                 else
                 {
-                    log.Text = "No broadcast.log file found. Use Tools > View logs for application diagnostics.";
+                    log.Text = "No broadcast-diagnostics.log file found. Use Tools > View logs for application diagnostics.";
                 }
             }
             catch (IOException)

@@ -76,5 +76,9 @@ public sealed class StudioSettings
     public bool SmartSilenceEnabled { get; set; } = true;
     public int SilenceThresholdDbfs { get; set; } = -50;
     public int SilenceDurationSeconds { get; set; } = 5;
+    public string StationName { get; set; } = "";
+    public string Genre { get; set; } = "";
+    public string WebsiteUrl { get; set; } = "";
+    public string Description { get; set; } = "";
     public string UpdateManifestUrl { get; set; } = "https://updates.example/radio/downloads/latest.json";
 }

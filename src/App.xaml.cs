@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DalleRio;
+
+public partial class App : Application
+{
+}
