@@ -443,16 +443,7 @@ public partial class MainWindow : Window
         try
         {
             reader = new AudioFileReader(path);
-            ISampleProvider provider = reader;
-            // Every input is converted to stereo at 44100 Hz before it reaches the mixer. The
-            // mixer needs all of its inputs in one format. Mono is duplicated to both channels,
-            // and other channel counts are refused.
-            if (provider.WaveFormat.Channels == 1)
-                provider = new MonoToStereoSampleProvider(provider);
-            else if (provider.WaveFormat.Channels != 2)
-                throw new NotSupportedException("Only mono/stereo audio is supported.");
-            if (provider.WaveFormat.SampleRate != 44100)
-                provider = new WdlResamplingSampleProvider(provider, 44100);
+            ISampleProvider provider = ToMixerFormat(reader);
             // Gain is the last stage, so volume changes apply no matter which conversions came
             // before it.
             var gain = new VolumeSampleProvider(provider) { Volume = jingleConfig.Volume };
@@ -469,6 +460,20 @@ public partial class MainWindow : Window
             reader?.Dispose();
             Status.Text = "Jingle playback failed: " + ex.Message;
         }
+    }
+
+    private static ISampleProvider ToMixerFormat(ISampleProvider provider)
+    {
+        // Every input is converted to stereo at 44100 Hz before it reaches the mixer. The
+        // mixer needs all of its inputs in one format. Mono is duplicated to both channels,
+        // and other channel counts are refused.
+        if (provider.WaveFormat.Channels == 1)
+            provider = new MonoToStereoSampleProvider(provider);
+        else if (provider.WaveFormat.Channels != 2)
+            throw new NotSupportedException("Only mono/stereo audio is supported.");
+        if (provider.WaveFormat.SampleRate != 44100)
+            provider = new WdlResamplingSampleProvider(provider, 44100);
+        return provider;
     }
 
     private void StopJingle(int slot)

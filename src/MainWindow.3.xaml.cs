@@ -118,24 +118,12 @@ _= Task.Run(async()=>{
 try{
 icecastClient=new TcpClient();await icecastClient.ConnectAsync(host,serverPort,token);icecastClient.NoDelay=true;icecastClient.ReceiveTimeout=5000;icecastClient.SendTimeout=5000;var n=icecastClient.GetStream();
 if(isShoutcast){
-    static string HeaderSafe(string value){return (value??"").Replace("\r","").Replace("\n","").Trim();}
     // The advertised s-bitrate is snapped to 8, 16 or 24. The encoder below still receives
     // settings.Bitrate unchanged.
     if(bitrate > 24) bitrate = 24;
     if(bitrate <= 8) bitrate = 8;
     else if(bitrate <= 16) bitrate = 16;
     else bitrate = 24;
-    // Makes header values plain ASCII. Text is decomposed and combining marks are dropped, so "é"
-    // becomes "e". Typographic dashes and quotes are mapped to ASCII, and any other non-ASCII
-    // character becomes '?'. Empty input uses the fallback.
-    string ASCII(string s,string fallback){
-        string value=HeaderSafe((s??"")).Replace("|"," - ").Replace(";"," ").Replace("\t"," ");
-        if(value.Length==0)value=fallback;
-        value=value.Normalize(NormalizationForm.FormD);
-        var sb=new StringBuilder();
-        foreach(char c in value){var cat=System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);if(cat!=System.Globalization.UnicodeCategory.NonSpacingMark){char r=c=='—'||c=='–'?'-':c=='’'||c=='‘'?'\'':c=='“'||c=='”'?'\"':c;sb.Append(r<128?r:'?');}}
-        return sb.ToString();
-    }
     string stationName=ASCII(settings.StationName,"Broadcast Station");
     string genreText=ASCII(settings.Genre,"Various");
     string websiteText=ASCII(settings.WebsiteUrl,"");
@@ -178,9 +166,7 @@ if(isShoutcast){
     streamConfirmed=true;
 }
 Dispatcher.Invoke(()=>{Status.Text="Connected. MP3 broadcasting at "+bitrate+" kbps.";});
-// lame reads raw 44.1 kHz 16-bit stereo PCM from stdin and writes MP3 to stdout, which matches the
-// packet format built in CaptureBroadcastAudio.
-var lame=new ProcessStartInfo{FileName=System.IO.Path.Combine(AppContext.BaseDirectory,"lame.exe"),Arguments="--text-encoding UTF-8 --silent -r -s 44.1 --bitwidth 16 -m s --bitrate "+settings.Bitrate+" -q 5 -",RedirectStandardInput=true,RedirectStandardOutput=true,UseShellExecute=false,CreateNoWindow=true};
+var lame=LameStartInfo(settings.Bitrate);
 var process=Process.Start(lame);var mp3=Task.Run(async()=>{var buffer=new byte[4096];
     while(!token.IsCancellationRequested){
         int n=await process.StandardOutput.BaseStream.ReadAsync(buffer,0,buffer.Length,token);
@@ -219,6 +205,21 @@ static async Task<string> ReadSourceHeaderAsync(Stream stream,CancellationToken 
     }
     throw new IOException("Invalid or oversized source response.");
 }
+static string HeaderSafe(string value){return (value??"").Replace("\r","").Replace("\n","").Trim();}
+// Makes header values plain ASCII. Text is decomposed and combining marks are dropped, so "é"
+// becomes "e". Typographic dashes and quotes are mapped to ASCII, and any other non-ASCII
+// character becomes '?'. Empty input uses the fallback.
+static string ASCII(string s,string fallback){
+    string value=HeaderSafe((s??"")).Replace("|"," - ").Replace(";"," ").Replace("\t"," ");
+    if(value.Length==0)value=fallback;
+    value=value.Normalize(NormalizationForm.FormD);
+    var sb=new StringBuilder();
+    foreach(char c in value){var cat=System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c);if(cat!=System.Globalization.UnicodeCategory.NonSpacingMark){char r=c=='—'||c=='–'?'-':c=='’'||c=='‘'?'\'':c=='“'||c=='”'?'\"':c;sb.Append(r<128?r:'?');}}
+    return sb.ToString();
+}
+// lame reads raw 44.1 kHz 16-bit stereo PCM from stdin and writes MP3 to stdout, which matches the
+// packet format built in CaptureBroadcastAudio.
+static ProcessStartInfo LameStartInfo(int bitrate)=>new ProcessStartInfo{FileName=System.IO.Path.Combine(AppContext.BaseDirectory,"lame.exe"),Arguments="--text-encoding UTF-8 --silent -r -s 44.1 --bitwidth 16 -m s --bitrate "+bitrate+" -q 5 -",RedirectStandardInput=true,RedirectStandardOutput=true,UseShellExecute=false,CreateNoWindow=true};
 async Task UpdateBroadcastMetadataAsync(){
     if(!broadcasting||!streamConfirmed||!settings.AllowLegacyMetadataHttp)return;
     // The loudest playing deck by gain volume decides the title.

@@ -90,7 +90,8 @@ public partial class MainWindow : Window
         // snapshot.
         if (desktopEnabled) { ResetDesktopToFactory(); return; }
         // A fresh snapshot carries only its default values, so the layout is rebuilt from them.
-        ApplyWorkspace(new WorkspaceSnapshot());
+        // The starting columns recorded by InitializeGridDocking undo any column swap.
+        ApplyWorkspace(new WorkspaceSnapshot { DockColumns = new(originalDockColumns) });
     }
 
     private void QuabenixWindow_Loaded(object sender, RoutedEventArgs e)

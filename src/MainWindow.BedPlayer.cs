@@ -253,6 +253,9 @@ public partial class MainWindow
             SaveBedSettings();
             bedWindow = null;
         };
+        // The builder keeps the window's geometry and clears the window's labels when it closes.
+        bed.window = window;
+        window.Closed += bed.OnClosed;
         bedWindow = window;
         window.Show();
 

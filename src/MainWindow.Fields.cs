@@ -57,6 +57,8 @@ public partial class MainWindow
     private readonly DateTime[] lastWaveDraw = new DateTime[2];
     private readonly Brush[] waveBrushes = { new SolidColorBrush(Color.FromRgb(36, 207, 255)), new SolidColorBrush(Color.FromRgb(255, 179, 66)) };
     private Adorner? queueDropMarker;
+    private Point queueDragStart;
+    private QueueEntry? queueDragEntry;
 
     // Microphone and ducking.
     private bool micAllowed = true;

@@ -64,6 +64,7 @@ public partial class MainWindow : Window
         Closed+=(_,_)=>Shutdown();
         ApplyVolumes();
         InitializeStudioFeatures();
+        InitializeEqualizer();
         InitializeWorkbenchPreview();
         InitializeGridDocking();
         InitializeJinglePad();

@@ -10,6 +10,12 @@ public sealed record Song(long Id, string Path, string Title, string Artist, str
     public string Display => $"{Artist} — {Title}{(string.IsNullOrWhiteSpace(Album) ? "" : $"  [{Album}]")}";
 }
 
+/// <summary>A queue row: its position slot and the song stored there.</summary>
+public sealed record QueueEntry(long Position, Song Song)
+{
+    public string Display => Song.Display;
+}
+
 public sealed record HistoryEntry(long Id, long SongId, string Artist, string Title, DateTime Played)
 {
     public string Display => $"{Played:yyyy-MM-dd HH:mm:ss}  {Artist} — {Title}";
