@@ -71,8 +71,9 @@ public partial class MainWindow : Window
         using(var cmd=db.CreateCommand())
         { cmd.CommandText="INSERT INTO queue(song_id) VALUES($song)"; Bind(cmd,("$song",song.Id)); cmd.ExecuteNonQuery(); }
         RefreshData();
-        // A running rotation picks the song up on an empty standby deck.
-        PrepareStandby();
+        // A running rotation picks the song up on an empty standby deck; while nothing plays the
+        // song waits in the queue for Play.
+        if(decks[active].Playing) PrepareStandby();
         Status.Text="Queued: "+song.Display;
     }
     private void LibraryList_DoubleClick(object sender,MouseButtonEventArgs e){ if(LibraryList.SelectedItem is Song song) AddQueue(song); }
