@@ -4,9 +4,6 @@ namespace DalleRio.Tests;
 
 public class EqualizerTests
 {
-    // One second of interleaved stereo sine at the given frequency, amplitude 0.1.
-    static float[] Sine(double hz) => Enumerable.Range(0, 88200).Select(i => 0.1f * (float)Math.Sin(2 * Math.PI * hz * (i / 2) / 44100)).ToArray();
-
     static double Rms(float[] s) => Math.Sqrt(s.Skip(s.Length / 2).Average(x => (double)x * x));
 
     [Fact]
@@ -14,7 +11,7 @@ public class EqualizerTests
     {
         var eq = new Equalizer();
         eq.Set(2, 12);
-        var signal = Sine(Equalizer.Bands[2]);
+        var signal = TestSource.Sine(1, 0.1f, (float)Equalizer.Bands[2]);
         double before = Rms(signal);
 
         eq.Process(signal, 0, signal.Length, 1);
@@ -28,7 +25,7 @@ public class EqualizerTests
     {
         var eq = new Equalizer();
         for (int band = 0; band < Equalizer.Bands.Length; band++) eq.Set(band, 0);
-        var signal = Sine(Equalizer.Bands[2]);
+        var signal = TestSource.Sine(1, 0.1f, (float)Equalizer.Bands[2]);
         var output = (float[])signal.Clone();
 
         eq.Process(output, 0, output.Length, 1);

@@ -16,11 +16,12 @@ sealed class TestSource(float[] samples) : ISampleProvider
         return n;
     }
 
-    // Interleaved stereo: a 440 Hz sine of the given amplitude, the same on both channels.
-    public static float[] Sine(double seconds, float amplitude)
+    // Interleaved stereo: a sine (440 Hz unless given) of the given amplitude, the same on both
+    // channels.
+    public static float[] Sine(double seconds, float amplitude, float hz = 440f)
     {
         var s = new float[(int)(44100 * seconds) * 2];
-        for (int i = 0; i < s.Length; i++) s[i] = amplitude * MathF.Sin(2f * MathF.PI * 440f * (i / 2) / 44100f);
+        for (int i = 0; i < s.Length; i++) s[i] = amplitude * MathF.Sin(2f * MathF.PI * hz * (i / 2) / 44100f);
         return s;
     }
 
