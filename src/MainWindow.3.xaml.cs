@@ -95,7 +95,12 @@ void CaptureBroadcastAudio(float[]samples,int offset,int count){
 private void ToggleBroadcast_Click(object sender,RoutedEventArgs e){
     LoadEncoderProfiles();
     if(HasActiveMultiEncoders)StopAllMultiEncoders();
-    else foreach(var profile in encoderProfiles.Where(x=>x.IncludeInConnectAll).ToList())ConnectEncoder(profile);
+    else{
+        // As StartBroadcast does, an empty host or password opens the Broadcast settings first.
+        static bool MissingLogin(EncoderProfile x)=>x.Id=="broadcast-settings"&&(string.IsNullOrWhiteSpace(x.Host)||string.IsNullOrEmpty(x.Password));
+        if(encoderProfiles.Any(x=>x.IncludeInConnectAll&&MissingLogin(x))){BroadcastSettings_Click(this,new RoutedEventArgs());LoadEncoderProfiles();}
+        foreach(var profile in encoderProfiles.Where(x=>x.IncludeInConnectAll&&!MissingLogin(x)).ToList())ConnectEncoder(profile);
+    }
     UpdateBroadcastHeader();
 }
 private void Connect_Click(object sender,RoutedEventArgs e){ToggleBroadcast_Click(sender,e);}
@@ -219,7 +224,7 @@ static string ASCII(string s,string fallback){
 }
 // lame reads raw 44.1 kHz 16-bit stereo PCM from stdin and writes MP3 to stdout, which matches the
 // packet format built in CaptureBroadcastAudio.
-static ProcessStartInfo LameStartInfo(int bitrate)=>new ProcessStartInfo{FileName=System.IO.Path.Combine(AppContext.BaseDirectory,"lame.exe"),Arguments="--text-encoding UTF-8 --silent -r -s 44.1 --bitwidth 16 -m s --bitrate "+bitrate+" -q 5 -",RedirectStandardInput=true,RedirectStandardOutput=true,UseShellExecute=false,CreateNoWindow=true};
+static ProcessStartInfo LameStartInfo(int bitrate)=>new ProcessStartInfo{FileName=System.IO.Path.Combine(AppContext.BaseDirectory,"lame.exe"),Arguments="--silent -r -s 44.1 --bitwidth 16 -m s -b "+bitrate+" -q 5 -",RedirectStandardInput=true,RedirectStandardOutput=true,UseShellExecute=false,CreateNoWindow=true};
 async Task UpdateBroadcastMetadataAsync(){
     if(!broadcasting||!streamConfirmed||!settings.AllowLegacyMetadataHttp)return;
     // The loudest playing deck by gain volume decides the title.

@@ -22,8 +22,17 @@ public partial class MainWindow
                 : new() { BroadcastSettingsProfile() };
         }
         catch { encoderProfiles = new() { BroadcastSettingsProfile() }; }
+        // The Broadcast settings' entry always follows that dialog; only its Connect All choice is kept.
+        int saved = encoderProfiles.FindIndex(x => x.Id == "broadcast-settings");
+        if (saved >= 0)
+        {
+            var fresh = BroadcastSettingsProfile();
+            fresh.IncludeInConnectAll = encoderProfiles[saved].IncludeInConnectAll;
+            encoderProfiles[saved] = fresh;
+        }
         foreach (var profile in encoderProfiles.Where(x => x.ProtectedPassword.Length > 0))
             profile.Password = UnprotectPassword(profile.ProtectedPassword);
+        RefreshEncoderDashboard();
     }
 
     private EncoderProfile BroadcastSettingsProfile()
@@ -42,7 +51,8 @@ public partial class MainWindow
     private void SaveEncoderProfiles()
     {
         foreach (var profile in encoderProfiles)
-            profile.ProtectedPassword = profile.Password.Length > 0 ? ProtectPassword(profile.Password) : "";
+            // The Broadcast settings keep their own password, as their Remember box says.
+            profile.ProtectedPassword = profile.Password.Length > 0 && profile.Id != "broadcast-settings" ? ProtectPassword(profile.Password) : "";
         ConfigurationBackup.SaveSettingsAtomically(EncoderProfilesPath, JsonSerializer.Serialize(encoderProfiles, new JsonSerializerOptions { WriteIndented = true }));
     }
 
@@ -105,6 +115,8 @@ public partial class MainWindow
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(token);
         using var lame = Process.Start(LameStartInfo(profile.Bitrate))!;
         session.Encoder = lame;
+        // PCM queued while the connection was down is dropped, so listeners hear no stale burst.
+        while (session.Packets.TryTake(out _)) { }
         var pump = Task.Run(async () =>
         {
             try
