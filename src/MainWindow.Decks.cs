@@ -26,6 +26,14 @@ public partial class MainWindow
         if (queueEntries.Count == 0) return false;
         QueueEntry entry = queueEntries[0];
         AudioFileReader? reader = null;
+        // The head leaves the queue even when it cannot be opened, so the next try takes the next song.
+        using (var cmd = db.CreateCommand())
+        {
+            cmd.CommandText = "DELETE FROM queue WHERE position=$position";
+            Bind(cmd, ("$position", entry.Position));
+            cmd.ExecuteNonQuery();
+        }
+        RefreshData();
         try
         {
             reader = new AudioFileReader(entry.Song.Path);
@@ -48,13 +56,6 @@ public partial class MainWindow
 
         StartWaveformAnalysis(deck, entry.Song.Path);
         (deck == 0 ? SongA : SongB).Text = entry.Song.Display;
-        using (var cmd = db.CreateCommand())
-        {
-            cmd.CommandText = "DELETE FROM queue WHERE position=$position";
-            Bind(cmd, ("$position", entry.Position));
-            cmd.ExecuteNonQuery();
-        }
-        RefreshData();
         return true;
     }
 
@@ -86,6 +87,8 @@ public partial class MainWindow
     {
         if (decks[deck].Gain is { } gain) mixer.RemoveMixerInput(gain);
         decks[deck].Playing = false;
+        // Pausing or clearing the incoming deck ends a crossfade, so the playing song stays up.
+        if (transitioning && deck != active) MakeActive(active);
     }
 
     private void ClearDeck(int deck)
