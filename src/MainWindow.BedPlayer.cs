@@ -199,7 +199,7 @@ public partial class MainWindow
                 // total time.
                 double max = Math.Max(1, bedReader.TotalTime.TotalSeconds);
                 double value = Math.Max(0, bedReader.CurrentTime.TotalSeconds);
-                bedProgress.Value = Math.Min(max, value);
+                bedProgress.Value = Math.Min(max, value) / max;
                 if (bedClock is not null)
                 {
                     bedClock.Text = $"{Minutes(value)} / {Minutes(max)}";

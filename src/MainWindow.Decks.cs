@@ -67,6 +67,8 @@ public partial class MainWindow
         OnBedMusicStarting();
         rotationStarted = true;
         bedPlaybackSessionStarted = true;
+        // Music playing again ends the suppression that NEXT SONG set for auto BED.
+        bedIdleAutoSuppressed = false;
         d.Playing = true;
         // The gain is set before the deck joins the mixer, so it starts at its rotation level.
         ApplyVolumes();

@@ -215,6 +215,9 @@ public partial class MainWindow : Window {
             AttachEdgeResize(frame);
         }
 
+        // Saved Z values are restored as they are, so the counter starts above the highest one
+        // and a click still brings a module to the front.
+        desktopZ = desktopModules.Values.Select(m => Controls.Panel.GetZIndex(m.Frame)).Append(desktopZ).Max();
         desktopEnabled = true;
         // Every viewport resize re-runs the fit; the deferred call waits until layout has produced
         // a real viewport width.
@@ -449,6 +452,7 @@ public partial class MainWindow : Window {
         if (!desktopEnabled) return;
         foreach (var m in desktopModules.Values) m.Frame.Visibility = Visibility.Visible;
         RefreshDesktopModulesMenu();
+        FitDesktopToViewport();
         SaveDesktop();
     }
     private void DesktopModulesMenu_Opened(object sender, RoutedEventArgs e) { RefreshDesktopModulesMenu(); }
