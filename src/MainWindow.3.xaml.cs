@@ -97,7 +97,7 @@ private void ToggleBroadcast_Click(object sender,RoutedEventArgs e){
     if(HasActiveMultiEncoders)StopAllMultiEncoders();
     else{
         // As StartBroadcast does, an empty host or password opens the Broadcast settings first.
-        static bool MissingLogin(EncoderProfile x)=>x.Id=="broadcast-settings"&&(string.IsNullOrWhiteSpace(x.Host)||string.IsNullOrEmpty(x.Password));
+        static bool MissingLogin(EncoderProfile x)=>x.Id==BroadcastSettingsProfileId&&(string.IsNullOrWhiteSpace(x.Host)||string.IsNullOrEmpty(x.Password));
         if(encoderProfiles.Any(x=>x.IncludeInConnectAll&&MissingLogin(x))){BroadcastSettings_Click(this,new RoutedEventArgs());LoadEncoderProfiles();}
         foreach(var profile in encoderProfiles.Where(x=>x.IncludeInConnectAll&&!MissingLogin(x)).ToList())ConnectEncoder(profile);
     }

@@ -23,7 +23,7 @@ public partial class MainWindow
         }
         catch { encoderProfiles = new() { BroadcastSettingsProfile() }; }
         // The Broadcast settings' entry always follows that dialog; only its Connect All choice is kept.
-        int saved = encoderProfiles.FindIndex(x => x.Id == "broadcast-settings");
+        int saved = encoderProfiles.FindIndex(x => x.Id == BroadcastSettingsProfileId);
         if (saved >= 0)
         {
             var fresh = BroadcastSettingsProfile();
@@ -35,13 +35,15 @@ public partial class MainWindow
         RefreshEncoderDashboard();
     }
 
+    private const string BroadcastSettingsProfileId = "broadcast-settings";
+
     private EncoderProfile BroadcastSettingsProfile()
     {
         bool shoutcast = settings.BroadcastService == "SHOUTcast";
         // A fixed Id keeps this profile's session found across reloads.
         return new EncoderProfile
         {
-            Id = "broadcast-settings", Name = "Broadcast settings", Service = settings.BroadcastService,
+            Id = BroadcastSettingsProfileId, Name = "Broadcast settings", Service = settings.BroadcastService,
             Host = shoutcast ? settings.ShoutcastHost : settings.Host, Port = shoutcast ? settings.ShoutcastPort : settings.Port,
             Mount = settings.Mount, User = settings.User, Password = shoutcast ? shoutcastPassword : icecastPassword,
             Bitrate = settings.Bitrate, IncludeInConnectAll = true
@@ -52,7 +54,7 @@ public partial class MainWindow
     {
         foreach (var profile in encoderProfiles)
             // The Broadcast settings keep their own password, as their Remember box says.
-            profile.ProtectedPassword = profile.Password.Length > 0 && profile.Id != "broadcast-settings" ? ProtectPassword(profile.Password) : "";
+            profile.ProtectedPassword = profile.Password.Length > 0 && profile.Id != BroadcastSettingsProfileId ? ProtectPassword(profile.Password) : "";
         ConfigurationBackup.SaveSettingsAtomically(EncoderProfilesPath, JsonSerializer.Serialize(encoderProfiles, new JsonSerializerOptions { WriteIndented = true }));
     }
 
