@@ -246,6 +246,13 @@ public partial class MainWindow
 
     private void EditEncoderProfile(EncoderProfile? profile)
     {
+        // That entry is rebuilt from the Broadcast settings on every load, so it is edited there.
+        if (profile?.Id == BroadcastSettingsProfileId)
+        {
+            BroadcastSettings_Click(this, new RoutedEventArgs());
+            LoadEncoderProfiles();
+            return;
+        }
         var edited = profile ?? new EncoderProfile();
         var win = NewSettingsWindow(profile is null ? "Add encoder" : "Edit encoder — " + profile.Name, 640);
         var panel = NewSettingsPanel(win);
