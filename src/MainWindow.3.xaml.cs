@@ -123,12 +123,6 @@ _= Task.Run(async()=>{
 try{
 icecastClient=new TcpClient();await icecastClient.ConnectAsync(host,serverPort,token);icecastClient.NoDelay=true;icecastClient.ReceiveTimeout=5000;icecastClient.SendTimeout=5000;var n=icecastClient.GetStream();
 if(isShoutcast){
-    // The advertised s-bitrate is snapped to 8, 16 or 24. The encoder below still receives
-    // settings.Bitrate unchanged.
-    if(bitrate > 24) bitrate = 24;
-    if(bitrate <= 8) bitrate = 8;
-    else if(bitrate <= 16) bitrate = 16;
-    else bitrate = 24;
     string stationName=ASCII(settings.StationName,"Broadcast Station");
     string genreText=ASCII(settings.Genre,"Various");
     string websiteText=ASCII(settings.WebsiteUrl,"");
@@ -159,10 +153,10 @@ if(isShoutcast){
     BroadcastLog("SHOUTcast source authenticated");
 }else{
     string mountPath="/"+mount.TrimStart('/');
-    // Station fields go into these headers unfiltered, unlike the ASCII-cleaned SHOUTcast branch.
-    string headers="SOURCE "+mountPath+" HTTP/1.0\r\nAuthorization: Basic "+Convert.ToBase64String(Encoding.UTF8.GetBytes(user+":"+pass))+"\r\nContent-Type: audio/mpeg\r\nICE-Name: "+settings.StationName+"\r\nICE-Description: "+settings.Description+"\r\nICE-Genre: "+settings.Genre+"\r\nICE-Public: 0\r\nUser-Agent: RadioStudio\r\n\r\n";
+    // Station fields lose their line breaks and are sent as UTF-8, so accents survive.
+    string headers="SOURCE "+mountPath+" HTTP/1.0\r\nAuthorization: Basic "+Convert.ToBase64String(Encoding.UTF8.GetBytes(user+":"+pass))+"\r\nContent-Type: audio/mpeg\r\nICE-Name: "+HeaderSafe(settings.StationName)+"\r\nICE-Description: "+HeaderSafe(settings.Description)+"\r\nICE-Genre: "+HeaderSafe(settings.Genre)+"\r\nICE-Public: 0\r\nUser-Agent: RadioStudio\r\n\r\n";
     BroadcastLog("CONNECT sourceMount="+mountPath);
-    await n.WriteAsync(Encoding.ASCII.GetBytes(headers),token);
+    await n.WriteAsync(Encoding.UTF8.GetBytes(headers),token);
     string response=await ReadSourceHeaderAsync(n,token);
     BroadcastLog("RESPONSE "+response.Split('\r','\n')[0]);
     if(!response.StartsWith("HTTP/1.0 200",StringComparison.OrdinalIgnoreCase)&&
@@ -172,7 +166,7 @@ if(isShoutcast){
 }
 Dispatcher.Invoke(()=>{Status.Text="Connected. MP3 broadcasting at "+bitrate+" kbps.";});
 var lame=LameStartInfo(settings.Bitrate);
-var process=Process.Start(lame);var mp3=Task.Run(async()=>{var buffer=new byte[4096];
+using var process=Process.Start(lame);var mp3=Task.Run(async()=>{var buffer=new byte[4096];
     while(!token.IsCancellationRequested){
         int n=await process.StandardOutput.BaseStream.ReadAsync(buffer,0,buffer.Length,token);
         if(n<=0)break;
@@ -181,7 +175,7 @@ var process=Process.Start(lame);var mp3=Task.Run(async()=>{var buffer=new byte[4
             // MP3 bytes are counted even before the server confirms, but they are only sent after
             // streamConfirmed is set. Any write failure stops the broadcast unless the app is
             // shutting down.
-            try{ if(streamConfirmed) await icecastClient.GetStream().WriteAsync(buffer.AsMemory(0,n),token);}catch(Exception ex){ BroadcastLog("LIVE STREAM WRITE ERROR: "+ex.GetType().Name+": "+ex.Message); if(!shuttingDown)Dispatcher.Invoke(StopBroadcast); break;}
+            try{ if(streamConfirmed) await icecastClient.GetStream().WriteAsync(buffer.AsMemory(0,n),token);}catch(Exception ex){ BroadcastLog("LIVE STREAM WRITE ERROR: "+ex.GetType().Name+": "+ex.Message); if(!shuttingDown)Dispatcher.Invoke(()=>{if(broadcastCancel?.Token==token)StopBroadcast();}); break;}
         }
     }
 },token);
@@ -191,9 +185,10 @@ try{
     while(!token.IsCancellationRequested)process.StandardInput.BaseStream.Write(packets.Take(token));
 }catch(InvalidOperationException){}
 catch(OperationCanceledException){}
-finally{process.StandardInput.Close();await mp3;}
+finally{process.StandardInput.Close();try{process.Kill();}catch{}await mp3;}
 }catch(Exception ex){BroadcastLog("ERROR "+ex.GetType().Name+": "+ex.Message);if(!shuttingDown)Dispatcher.Invoke(()=>Status.Text="Broadcast failed: "+ex.GetType().Name+": "+ex.Message);}
-finally{Dispatcher.Invoke(StopBroadcast);}
+// Only the session this task started is stopped; a newer one keeps its client and queue.
+finally{Dispatcher.Invoke(()=>{if(broadcastCancel?.Token==token)StopBroadcast();});}
 });}
 /// <summary>
 /// Reads one byte at a time so no bytes past the header are consumed. The header ends at CRLFCRLF

@@ -251,8 +251,8 @@ public partial class MainWindow : Window
         };
         clockTimer.Start();
         clockTimersWindow = win;
-        // Closing the window stops the wall-clock timer and clears the field.
-        win.Closed += (_, _) => { clockTimer?.Stop(); clockTimersWindow = null; };
+        // Closing the window stops the wall-clock and countdown timers and clears the field.
+        win.Closed += (_, _) => { clockTimer?.Stop(); timer?.Stop(); clockTimersWindow = null; };
         // Sets both clocks right away, so they are not blank until the first tick.
         localClock.Text = "Local Belgium: " + DateTime.Now.ToString("HH:mm:ss");
         utcClock.Text = "UTC: " + DateTime.UtcNow.ToString("HH:mm:ss");

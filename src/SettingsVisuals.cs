@@ -24,7 +24,7 @@ internal static class SettingsVisuals
     {
         var button=new Button{Content=label,Padding=new Thickness(14,7,14,7),MinHeight=33,Foreground=Foreground,Background=accent?Brush(17,105,151):Panel,BorderBrush=accent?Cyan:Brush(49,101,138),BorderThickness=new(1),Margin=new(4,3,4,3),Cursor=Cursors.Hand};
         var template=new ControlTemplate(typeof(Button));
-        var border=new FrameworkElementFactory(typeof(Border));
+        var border=new FrameworkElementFactory(typeof(Border),"border");
         border.SetBinding(Border.BackgroundProperty,new Binding("Background"){RelativeSource=new(RelativeSourceMode.TemplatedParent)});
         border.SetBinding(Border.BorderBrushProperty,new Binding("BorderBrush"){RelativeSource=new(RelativeSourceMode.TemplatedParent)});
         border.SetBinding(Border.BorderThicknessProperty,new Binding("BorderThickness"){RelativeSource=new(RelativeSourceMode.TemplatedParent)});
@@ -34,10 +34,9 @@ internal static class SettingsVisuals
         content.SetValue(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center);
         content.SetBinding(TextElement.ForegroundProperty,new Binding("Foreground"){RelativeSource=new(RelativeSourceMode.TemplatedParent)});
         border.AppendChild(content);template.VisualTree=border;
-        // The hover setters target the button's own properties, which the border binds to. Local
-        // values set with SetResourceReference on the button take precedence over template
-        // triggers, so the hover colours may not show while those references are in place.
-        template.Triggers.Add(new Trigger(){Property=UIElement.IsMouseOverProperty,Value=true,Setters={new Setter(Control.BackgroundProperty,new DynamicResourceExtension("ThemeSelection")),new Setter(Control.BorderBrushProperty,Cyan)}});
+        // The hover setters target the border itself, so they outrank its template bindings and
+        // show even while the button's own colours are local resource references.
+        template.Triggers.Add(new Trigger(){Property=UIElement.IsMouseOverProperty,Value=true,Setters={new Setter(Border.BackgroundProperty,new DynamicResourceExtension("ThemeSelection"),"border"),new Setter(Border.BorderBrushProperty,Cyan,"border")}});
         button.Template=template;
         // These resource references replace the fixed brushes set in the initializer, so the
         // button follows theme changes. The fixed brushes only apply if the resources are absent.
@@ -278,10 +277,9 @@ internal static class SettingsVisuals
         // sits after No or Cancel.
         if(buttons is MessageBoxButton.YesNo or MessageBoxButton.YesNoCancel){Add("No",MessageBoxResult.No);Add("Yes",MessageBoxResult.Yes);if(buttons==MessageBoxButton.YesNoCancel)Add("Cancel",MessageBoxResult.Cancel);}
         else if(buttons==MessageBoxButton.OKCancel){Add("Cancel",MessageBoxResult.Cancel);Add("OK",MessageBoxResult.OK);}else Add("OK",MessageBoxResult.OK);
-        // Only the OK case opens the window without blocking and returns OK straight away; every
-        // other button set waits in ShowDialog and returns the clicked result. Closing through the
-        // title bar close button leaves the result at Cancel.
-        panel.Children.Add(actions);if(buttons==MessageBoxButton.OK){dialog.Show();return MessageBoxResult.OK;}dialog.ShowDialog();return result;
+        // Every button set waits in ShowDialog. The OK case always returns OK; the others return the
+        // clicked result, and closing through the title bar close button leaves it at Cancel.
+        panel.Children.Add(actions);dialog.ShowDialog();return buttons==MessageBoxButton.OK?MessageBoxResult.OK:result;
     }
     /// <summary>
     /// Themes the window, replaces its system frame with a custom header and returns the scrollable
@@ -292,9 +290,9 @@ internal static class SettingsVisuals
         window.Title=title;window.Background=Background;window.Foreground=Foreground;
         window.SetResourceReference(Control.BackgroundProperty,"ThemeBackground");window.SetResourceReference(Control.ForegroundProperty,"ThemeForeground");
         // With WindowStyle None, the header built below is the only title bar, so it provides
-        // dragging, maximizing and closing. ResizeMode is set to CanResize here, which replaces
-        // any value the caller set before.
-        window.WindowStyle=WindowStyle.None;window.ResizeMode=ResizeMode.CanResize;
+        // dragging, maximizing and closing. ResizeMode is set to CanResize here, unless the caller
+        // set NoResize before.
+        window.WindowStyle=WindowStyle.None;if(window.ResizeMode!=ResizeMode.NoResize)window.ResizeMode=ResizeMode.CanResize;
         StudioWindowChrome.Configure(window);
         // The scroll bar style goes in the window resources so every ScrollViewer in the dialog
         // picks it up. The content scroller also gets its own copy.
