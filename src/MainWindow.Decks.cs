@@ -7,15 +7,15 @@ namespace DalleRio;
 
 public partial class MainWindow
 {
-    // The equalizer that every EQ band slider (ac) writes to.
+    // The equalizer that every EqualizerBandSlider writes to.
     private sealed class EqualizerScope
     {
         public Equalizer eq = null!;
     }
 
-    private sealed partial class ac
+    private sealed partial class EqualizerBandSlider
     {
-        public EqualizerScope kd = null!;
+        public EqualizerScope scope = null!;
         public int index;
         public Slider slider = null!;
         public TextBlock value = null!;
@@ -242,7 +242,7 @@ public partial class MainWindow
         {
             var value = new TextBlock { Text = "0", HorizontalAlignment = HorizontalAlignment.Center };
             var slider = new Slider { Orientation = Orientation.Vertical, Minimum = -12, Maximum = 12, Height = 90, HorizontalAlignment = HorizontalAlignment.Center };
-            slider.ValueChanged += new ac { kd = scope, index = i, slider = slider, value = value }.OnSliderChanged;
+            slider.ValueChanged += new EqualizerBandSlider { scope = scope, index = i, slider = slider, value = value }.OnSliderChanged;
             double hz = Equalizer.Bands[i];
             var frequency = new TextBlock { Text = hz >= 1000 ? $"{hz / 1000}k" : $"{hz}", FontSize = 10, HorizontalAlignment = HorizontalAlignment.Center };
             value.SetResourceReference(TextBlock.ForegroundProperty, "ThemeForeground");

@@ -236,7 +236,7 @@ public partial class MainWindow
         int online = 0;
         foreach (var profile in encoderProfiles)
         {
-            var item = new ca { row = new EncoderRow { profile = profile, owner = this }, actions = new WrapPanel { VerticalAlignment = VerticalAlignment.Center } };
+            var item = new EncoderRowView { row = new EncoderRow { profile = profile, owner = this }, actions = new WrapPanel { VerticalAlignment = VerticalAlignment.Center } };
             lock (multiSessionsLock) multiSessions.TryGetValue(profile.Id, out item.session);
             if (item.session?.State == "ONLINE") online++;
             encoderListPanel.Children.Add(item.Build());
@@ -288,7 +288,7 @@ public partial class MainWindow
     /// One row of the broadcast center: the Connect All box, the profile and its state, and the
     /// row's buttons.
     /// </summary>
-    private sealed partial class ca
+    private sealed partial class EncoderRowView
     {
         internal Border Build()
         {

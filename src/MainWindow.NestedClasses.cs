@@ -18,11 +18,11 @@ namespace DalleRio;
 
 public partial class MainWindow : Window, IComponentConnector
 {
-    private sealed partial class ac
+    private sealed partial class EqualizerBandSlider
     {
         internal void OnSliderChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            kd.eq.Set(index, slider.Value);
+            scope.eq.Set(index, slider.Value);
             // Section format: positive gets a plus sign, negative a minus, and a value that rounds
             // to zero uses the third section; 3.6 shows "+4", -2 shows "-2", -0.4 shows "0".
             value.Text = slider.Value.ToString("+0;-0;0");
@@ -815,7 +815,7 @@ public partial class MainWindow : Window, IComponentConnector
         }
     }
 
-    private sealed partial class ca
+    private sealed partial class EncoderRowView
     {
         public WrapPanel actions;
         public EncoderSession session;
