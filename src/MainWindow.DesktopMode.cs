@@ -48,47 +48,47 @@ public partial class MainWindow : Window {
         }
 
         DockAllPanels();
-        var definitions = new[] {
-            ("deck-a", "DECK A", (Controls.Border)DeckABorder, 16d, 16d, 590d, 395d),
-            ("mixer", "MIXER", (Controls.Border)MixerPanel, 620d, 16d, 290d, 395d),
-            ("deck-b", "DECK B", (Controls.Border)DeckBBorder, 924d, 16d, 590d, 395d),
-            ("mic", "MICROPHONE", (Controls.Border)MicrophonePanel, 1528d, 16d, 260d, 395d),
-            ("library", "MUSIC LIBRARY", (Controls.Border)LibraryPanel, 16d, 426d, 850d, 520d),
-            ("queue", "QUEUE / PLAYLIST", (Controls.Border)QueuePanel, 880d, 426d, 440d, 520d),
-            ("history", "HISTORY / SEARCH", (Controls.Border)HistoryPanel, 1334d, 426d, 444d, 520d)
+        var definitions = new (string Key, string Title, Controls.Border Content, double X, double Y, double W, double H)[] {
+            ("deck-a", "DECK A", DeckABorder, 16d, 16d, 590d, 395d),
+            ("mixer", "MIXER", MixerPanel, 620d, 16d, 290d, 395d),
+            ("deck-b", "DECK B", DeckBBorder, 924d, 16d, 590d, 395d),
+            ("mic", "MICROPHONE", MicrophonePanel, 1528d, 16d, 260d, 395d),
+            ("library", "MUSIC LIBRARY", LibraryPanel, 16d, 426d, 850d, 520d),
+            ("queue", "QUEUE / PLAYLIST", QueuePanel, 880d, 426d, 440d, 520d),
+            ("history", "HISTORY / SEARCH", HistoryPanel, 1334d, 426d, 444d, 520d)
         };
 
         foreach (var definition in definitions) {
-            if (definition.Item3.Parent is not Controls.Panel parent) {
+            if (definition.Content.Parent is not Controls.Panel parent) {
                 continue;
             }
 
-            var originalIndex = parent.Children.IndexOf(definition.Item3);
+            var originalIndex = parent.Children.IndexOf(definition.Content);
             var placeholder = new Controls.Border {
-                Visibility = definition.Item1 == "header" ? Visibility.Collapsed : Visibility.Hidden,
+                Visibility = definition.Key == "header" ? Visibility.Collapsed : Visibility.Hidden,
             };
             if (parent is Controls.Grid) {
-                Controls.Grid.SetColumn(placeholder, Controls.Grid.GetColumn(definition.Item3));
-                Controls.Grid.SetRow(placeholder, Controls.Grid.GetRow(definition.Item3));
+                Controls.Grid.SetColumn(placeholder, Controls.Grid.GetColumn(definition.Content));
+                Controls.Grid.SetRow(placeholder, Controls.Grid.GetRow(definition.Content));
             }
             if (parent is Controls.DockPanel) {
-                Controls.DockPanel.SetDock(placeholder, Controls.DockPanel.GetDock(definition.Item3));
+                Controls.DockPanel.SetDock(placeholder, Controls.DockPanel.GetDock(definition.Content));
             }
 
-            parent.Children.Remove(definition.Item3);
+            parent.Children.Remove(definition.Content);
             // Removing the content shortens Children by one, so the clamp keeps Insert in range if
             // the recorded index was the last slot; the placeholder then holds the content's cell,
             // dock side and position so the docked layout keeps its shape.
             parent.Children.Insert(Math.Min(originalIndex, parent.Children.Count), placeholder);
 
-            var originalMargin = definition.Item3.Margin;
+            var originalMargin = definition.Content.Margin;
             // The frame supplies spacing on the desktop, so the docked margin is zeroed here and
             // restored from OriginalMargin when the desktop is disabled.
-            definition.Item3.Margin = new Thickness(0);
-            definition.Item3.Visibility = Visibility.Visible;
+            definition.Content.Margin = new Thickness(0);
+            definition.Content.Visibility = Visibility.Visible;
 
             var title = new Controls.TextBlock {
-                Text = definition.Item2,
+                Text = definition.Title,
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -96,24 +96,24 @@ public partial class MainWindow : Window {
             };
             title.SetResourceReference(Controls.TextBlock.ForegroundProperty, "ThemeForeground");
             var dragHandle = new Controls.DockPanel {
-                Height = definition.Item1 == "header" ? 22 : 25,
+                Height = definition.Key == "header" ? 22 : 25,
                 LastChildFill = true,
             };
             dragHandle.SetResourceReference(Controls.Panel.BackgroundProperty, "StudioChrome");
             dragHandle.Children.Add(title);
 
             var host = new Controls.Grid();
-            if (definition.Item1 == "header") {
+            if (definition.Key == "header") {
                 host.RowDefinitions.Add(new Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-                Controls.Grid.SetRow(definition.Item3, 0);
-                host.Children.Add(definition.Item3);
+                Controls.Grid.SetRow(definition.Content, 0);
+                host.Children.Add(definition.Content);
             }
             else {
                 host.RowDefinitions.Add(new Controls.RowDefinition { Height = GridLength.Auto });
                 host.RowDefinitions.Add(new Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                 host.Children.Add(dragHandle);
-                Controls.Grid.SetRow(definition.Item3, 1);
-                host.Children.Add(definition.Item3);
+                Controls.Grid.SetRow(definition.Content, 1);
+                host.Children.Add(definition.Content);
             }
 
             var frame = new Controls.Border {
@@ -125,9 +125,9 @@ public partial class MainWindow : Window {
             frame.SetResourceReference(Controls.Border.BackgroundProperty, "ThemeBackground");
 
             var module = new DesktopModule {
-                Key = definition.Item1,
-                Title = definition.Item2,
-                Content = definition.Item3,
+                Key = definition.Key,
+                Title = definition.Title,
+                Content = definition.Content,
                 OriginalParent = parent,
                 OriginalIndex = originalIndex,
                 OriginalMargin = originalMargin,
@@ -135,28 +135,28 @@ public partial class MainWindow : Window {
                 Frame = frame,
                 Host = host,
                 Factory = new DesktopRect {
-                    X = definition.Item4,
-                    Y = definition.Item5,
-                    W = definition.Item6,
-                    H = definition.Item7,
+                    X = definition.X,
+                    Y = definition.Y,
+                    W = definition.W,
+                    H = definition.H,
                     Visible = true,
                 },
             };
-            desktopModules[definition.Item1] = module;
+            desktopModules[definition.Key] = module;
 
             // A key missing from the saved file yields null, and every value below then falls back
             // to the factory rectangle from the definitions table.
-            var rect = saved?.Modules.GetValueOrDefault(definition.Item1);
-            var minWidth = definition.Item1 == "header" ? 980d : definition.Item1.StartsWith("deck-") ? 490d : 250d;
-            var minHeight = definition.Item1 == "header" ? 44d : definition.Item1.StartsWith("deck-") ? 330d : 160d;
+            var rect = saved?.Modules.GetValueOrDefault(definition.Key);
+            var minWidth = definition.Key == "header" ? 980d : definition.Key.StartsWith("deck-") ? 490d : 250d;
+            var minHeight = definition.Key == "header" ? 44d : definition.Key.StartsWith("deck-") ? 330d : 160d;
             frame.MinWidth = minWidth;
             frame.MinHeight = minHeight;
-            frame.Width = Math.Max(minWidth, rect?.W ?? definition.Item6);
+            frame.Width = Math.Max(minWidth, rect?.W ?? definition.W);
             // Saved sizes are raised to the per-key minimum, so a file with shrunken or zero sizes
             // cannot make a module unusably small; a header is always 44 high.
-            frame.Height = definition.Item1 == "header" ? 44 : Math.Max(minHeight, rect?.H ?? definition.Item7);
-            Controls.Canvas.SetLeft(frame, Math.Max(0, rect?.X ?? definition.Item4));
-            Controls.Canvas.SetTop(frame, Math.Max(0, rect?.Y ?? definition.Item5));
+            frame.Height = definition.Key == "header" ? minHeight : Math.Max(minHeight, rect?.H ?? definition.H);
+            Controls.Canvas.SetLeft(frame, Math.Max(0, rect?.X ?? definition.X));
+            Controls.Canvas.SetTop(frame, Math.Max(0, rect?.Y ?? definition.Y));
             // A saved Z is reused as is; otherwise each module takes the next counter value, so
             // later definitions stack above earlier ones.
             Controls.Panel.SetZIndex(frame, rect?.Z ?? ++desktopZ);

@@ -165,7 +165,7 @@ public partial class MainWindow
     private readonly Dictionary<string, Border> dockingPanels = new();
     private readonly Dictionary<string, int> originalDockColumns = new();
     private readonly Dictionary<string, FloatingPanel> floatingPanels = new();
-    private readonly Dictionary<string, (Border, DockPanel, Border, Window)> dockFloatPanels = new();
+    private readonly Dictionary<string, (Border Panel, DockPanel Parent, Border Placeholder, Window Window)> dockFloatPanels = new();
     private readonly Dictionary<string, PanelPosition> rememberedPanelPositions = new();
     private Border? dragCandidate;
     private Point dockDragStart;

@@ -324,7 +324,7 @@ public partial class MainWindow : Window
         foreach (var floating in new List<FloatingPanel>(floatingPanels.Values))
             floating.Window.Close();
         foreach (var dock in dockFloatPanels.Values.ToList())
-            dock.Item4.Close();
+            dock.Window.Close();
     }
 
     private void FloatMixer_Click(object sender, RoutedEventArgs e) => FloatDockPanel("mixer", MixerPanel, "Mixer");
@@ -333,8 +333,8 @@ public partial class MainWindow : Window
     {
         if (desktopEnabled || (layoutLocked && !changingWorkspace))
             return;
-        // Dock-style panels live in tuples: Item4 is the floating window.
-        if (dockFloatPanels.TryGetValue(key, out var existing)) { existing.Item4.Activate(); return; }
+        // Floating the same key twice only brings the existing window to the front.
+        if (dockFloatPanels.TryGetValue(key, out var existing)) { existing.Window.Activate(); return; }
         if (panel.Parent is not DockPanel parent)
             return;
         var index = parent.Children.IndexOf(panel);
@@ -421,10 +421,10 @@ public partial class MainWindow : Window
         foreach (var (key, dock) in dockFloatPanels)
             positions[key] = new PanelPosition
             {
-                Left = dock.Item4.Left,
-                Top = dock.Item4.Top,
-                Width = dock.Item4.Width,
-                Height = dock.Item4.Height
+                Left = dock.Window.Left,
+                Top = dock.Window.Top,
+                Width = dock.Window.Width,
+                Height = dock.Window.Height
             };
         foreach (var (key, panel) in floatingPanels)
             positions[key] = new PanelPosition
