@@ -43,7 +43,7 @@ public partial class MainWindow
         Brush red = new SolidColorBrush(Color.FromRgb(135, 49, 68));
         Brush border = new SolidColorBrush(Color.FromRgb(39, 83, 125));
         Brush accent = new SolidColorBrush(Color.FromRgb(76, 220, 185));
-        var bed = new BedWindowBuilder { owner = this, white = (SolidColorBrush)white, panel = (SolidColorBrush)panel };
+        var bed = new BedWindowBuilder { owner = this, white = white, panel = panel };
         var root = new StackPanel { Margin = new Thickness(18, 16, 18, 18) };
 
         var header = new DockPanel { Margin = new Thickness(0, 0, 0, 15) };
@@ -109,23 +109,23 @@ public partial class MainWindow
         libraryCard.Children.Add(libraryButtons);
         root.Children.Add(Card(libraryCard));
 
-        var settings = new StackPanel();
-        settings.Children.Add(Label("AUTOMATION", 12, white, true));
-        settings.Children.Add(new TextBlock { Text = "Auto BED trigger", FontSize = 11, Foreground = muted, Margin = new Thickness(0, 12, 0, 0) });
+        var automation = new StackPanel();
+        automation.Children.Add(Label("AUTOMATION", 12, white, true));
+        automation.Children.Add(new TextBlock { Text = "Auto BED trigger", FontSize = 11, Foreground = muted, Margin = new Thickness(0, 12, 0, 0) });
         ComboBox auto = DropDown(["Off", "Always", "MicOnly"], bedSettings.AutoMode);
         auto.SelectionChanged += (_, _) => bedSettings.AutoMode = auto.SelectedItem?.ToString() ?? "Off";
-        settings.Children.Add(auto);
-        settings.Children.Add(new TextBlock { Text = "Talk Break starts BED", FontSize = 11, Foreground = muted, Margin = new Thickness(0, 13, 0, 0) });
+        automation.Children.Add(auto);
+        automation.Children.Add(new TextBlock { Text = "Talk Break starts BED", FontSize = 11, Foreground = muted, Margin = new Thickness(0, 13, 0, 0) });
         ComboBox start = DropDown(["Immediately", "AfterTrack"], bedSettings.TalkStart);
         start.SelectionChanged += (_, _) => bedSettings.TalkStart = start.SelectedItem?.ToString() ?? "AfterTrack";
-        settings.Children.Add(start);
+        automation.Children.Add(start);
 
         var volumeLabel = new DockPanel { Margin = new Thickness(0, 16, 0, 4) };
         bedVolumeValue = Label($"{bedSettings.Volume:P0}", 12, accent, true);
         DockPanel.SetDock(bedVolumeValue, Dock.Right);
         volumeLabel.Children.Add(bedVolumeValue);
         volumeLabel.Children.Add(Label("BED VOLUME", 11, muted, true));
-        settings.Children.Add(volumeLabel);
+        automation.Children.Add(volumeLabel);
         var volume = new Slider { Minimum = 0, Maximum = 1, Value = bedSettings.Volume, Foreground = accent };
         volume.ValueChanged += (_, e) =>
         {
@@ -135,14 +135,14 @@ public partial class MainWindow
             // stop UpdateBedPlayback owns the gain.
             if (bedGain is not null && bedTargetPlaying && !bedNowFading) bedGain.Volume = (float)e.NewValue;
         };
-        settings.Children.Add(volume);
+        automation.Children.Add(volume);
 
         var fadeLabel = new DockPanel { Margin = new Thickness(0, 15, 0, 4) };
         bedFadeValue = Label($"{bedSettings.FadeSeconds:F1} s", 12, accent, true);
         DockPanel.SetDock(bedFadeValue, Dock.Right);
         fadeLabel.Children.Add(bedFadeValue);
         fadeLabel.Children.Add(Label("FADE TIME", 11, muted, true));
-        settings.Children.Add(fadeLabel);
+        automation.Children.Add(fadeLabel);
         var fade = new Slider { Minimum = 0.1, Maximum = 5, Value = bedSettings.FadeSeconds, TickFrequency = 0.1 };
         fade.ValueChanged += (_, e) =>
         {
@@ -150,8 +150,8 @@ public partial class MainWindow
             bedSettings.FadeSeconds = Math.Round(e.NewValue, 1);
             if (bedFadeValue is not null) bedFadeValue.Text = $"{bedSettings.FadeSeconds:F1} s";
         };
-        settings.Children.Add(fade);
-        root.Children.Add(Card(settings));
+        automation.Children.Add(fade);
+        root.Children.Add(Card(automation));
 
         var status = new DockPanel { Margin = new Thickness(2, 0, 0, 4) };
         var dot = Label("●", 13, accent, true);
@@ -320,9 +320,9 @@ public partial class MainWindow
             // are not reached by this pass.
             if (node is Panel panel)
             {
-                foreach (object child in panel.Children)
+                foreach (UIElement child in panel.Children)
                 {
-                    Walk((DependencyObject)child);
+                    Walk(child);
                 }
             }
             else if (node is Border decoratedBorder && decoratedBorder.Child is not null) Walk(decoratedBorder.Child);

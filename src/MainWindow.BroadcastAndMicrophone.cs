@@ -66,7 +66,7 @@ void StopRawMixerDiagnostic(){
 void CaptureBroadcastAudio(float[]samples,int offset,int count){
     // The queue reference is read once, so a stop that sets audioPackets to null partway through
     // this call cannot change which queue is used.
-    var output=audioPackets;
+    var packets=audioPackets;
     if(count<=0)return;
     if(!broadcasting&&!HasActiveMultiEncoders)return;
     // A gain that is NaN or infinite falls back to unity, and any other gain is limited to 0..1.
@@ -84,12 +84,12 @@ void CaptureBroadcastAudio(float[]samples,int offset,int count){
     }
     // The multi-encoders are fed even when the single broadcast is off.
     FeedMultiEncoders(packet);
-    if(broadcasting&&output!=null&&!output.IsAddingCompleted){
+    if(broadcasting&&packets!=null&&!packets.IsAddingCompleted){
         Interlocked.Add(ref broadcastPcmBytes,packet.Length);Interlocked.Add(ref broadcastNonSilentSamples,audible);
         // The queue is bounded at 256 packets. When it is full, the oldest packet is removed and
         // the add is retried, and a packet is counted as dropped only if the second add also
         // fails.
-        if(!output.TryAdd(packet)){byte[]old;output.TryTake(out old);if(!output.TryAdd(packet))Interlocked.Increment(ref broadcastDroppedPackets);}
+        if(!packets.TryAdd(packet)){byte[]old;packets.TryTake(out old);if(!packets.TryAdd(packet))Interlocked.Increment(ref broadcastDroppedPackets);}
     }
 }
 private void ToggleBroadcast_Click(object sender,RoutedEventArgs e){
@@ -121,7 +121,7 @@ var packets=audioPackets;var token=broadcastCancel.Token;
 string user=settings.User, pass=settings.BroadcastService=="SHOUTcast"?shoutcastPassword:icecastPassword; bool isShoutcast=settings.BroadcastService=="SHOUTcast"; int serverPort=isShoutcast?settings.ShoutcastPort:settings.Port; int bitrate=settings.Bitrate;
 _= Task.Run(async()=>{
 try{
-icecastClient=new TcpClient();await icecastClient.ConnectAsync(host,serverPort,token);icecastClient.NoDelay=true;icecastClient.ReceiveTimeout=5000;icecastClient.SendTimeout=5000;var n=icecastClient.GetStream();
+icecastClient=new TcpClient();await icecastClient.ConnectAsync(host,serverPort,token);icecastClient.NoDelay=true;icecastClient.ReceiveTimeout=5000;icecastClient.SendTimeout=5000;var stream=icecastClient.GetStream();
 if(isShoutcast){
     string stationName=ASCII(settings.StationName,"Broadcast Station");
     string genreText=ASCII(settings.Genre,"Various");
@@ -138,8 +138,8 @@ if(isShoutcast){
     }
     // The encoded credentials are masked and the preview is cut to 120 characters before logging.
     BroadcastLog("SOURCE REQUEST PREVIEW: "+PreviewClean(request.Replace(encAuthAscii,"***")));
-    await n.WriteAsync(Encoding.ASCII.GetBytes(request),token);
-    string response=await ReadSourceHeaderAsync(n,token);
+    await stream.WriteAsync(Encoding.ASCII.GetBytes(request),token);
+    string response=await ReadSourceHeaderAsync(stream,token);
     string responseStatusLine=response.Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()??"";
     BroadcastLog("SOURCE RESPONSE: "+(responseStatusLine.Length>120?responseStatusLine.Substring(0,120):responseStatusLine));
     // Accepts either an "ICY 200" reply or any response containing " 200 ". Anything else is
@@ -156,8 +156,8 @@ if(isShoutcast){
     // Station fields lose their line breaks and are sent as UTF-8, so accents survive.
     string headers="SOURCE "+mountPath+" HTTP/1.0\r\nAuthorization: Basic "+Convert.ToBase64String(Encoding.UTF8.GetBytes(user+":"+pass))+"\r\nContent-Type: audio/mpeg\r\nICE-Name: "+HeaderSafe(settings.StationName)+"\r\nICE-Description: "+HeaderSafe(settings.Description)+"\r\nICE-Genre: "+HeaderSafe(settings.Genre)+"\r\nICE-Public: 0\r\nUser-Agent: RadioStudio\r\n\r\n";
     BroadcastLog("CONNECT sourceMount="+mountPath);
-    await n.WriteAsync(Encoding.UTF8.GetBytes(headers),token);
-    string response=await ReadSourceHeaderAsync(n,token);
+    await stream.WriteAsync(Encoding.UTF8.GetBytes(headers),token);
+    string response=await ReadSourceHeaderAsync(stream,token);
     BroadcastLog("RESPONSE "+response.Split('\r','\n')[0]);
     if(!response.StartsWith("HTTP/1.0 200",StringComparison.OrdinalIgnoreCase)&&
        !response.Contains(" 200 ",StringComparison.OrdinalIgnoreCase))
@@ -308,7 +308,7 @@ void UpdateMicState(){var wantMic=micAllowed&&(micLocked||pushToTalk);if(wantMic
 /// chain starts at volume 0 until UpdateMicState opens it, and mono input is duplicated to stereo
 /// for the mixer.
 /// </summary>
-void StartMicrophone(){try{if(WaveInEvent.DeviceCount==0)throw new InvalidOperationException("No recording device found.");int device=settings.MicrophoneDevice>=0&&settings.MicrophoneDevice<WaveInEvent.DeviceCount?settings.MicrophoneDevice:0;var wave=new WaveInEvent{DeviceNumber=device,WaveFormat=new WaveFormat(44100,16,1),BufferMilliseconds=50};var buffered=new BufferedWaveProvider(wave.WaveFormat){BufferDuration=TimeSpan.FromSeconds(2),DiscardOnBufferOverflow=true,ReadFully=true};wave.DataAvailable+=new MicrophoneCapture{buffered=buffered,owner=this}.OnDataAvailable;var mono=new MonoToStereoSampleProvider(buffered.ToSampleProvider());voiceProcessor=new VoiceProcessorProvider(mono,IsVoiceProcessorEnabled,GetVoicePreset,GetVoiceCustomBass,GetVoiceCustomPresence,GetVoiceCustomCompression,GetVoiceCustomGateDb);microphoneGain=new VolumeSampleProvider(voiceProcessor){Volume=0};micCapture=new MicCaptureProvider(microphoneGain);broadcastTap.MicFrame=GetMicLastFrame;broadcastTap.MicMonitorEnabled=IsMicMonitoring;mixer.AddMixerInput(micCapture);wave.StartRecording();microphone=wave;microphoneBuffer=buffered;}catch(Exception ex){Status.Text="Microphone error: "+ex.Message;StopMicrophone();}}
+void StartMicrophone(){try{if(WaveInEvent.DeviceCount==0)throw new InvalidOperationException("No recording device found.");int device=settings.MicrophoneDevice>=0&&settings.MicrophoneDevice<WaveInEvent.DeviceCount?settings.MicrophoneDevice:0;var wave=new WaveInEvent{DeviceNumber=device,WaveFormat=new WaveFormat(44100,16,1),BufferMilliseconds=50};var buffered=new BufferedWaveProvider(wave.WaveFormat){BufferDuration=TimeSpan.FromSeconds(2),DiscardOnBufferOverflow=true,ReadFully=true};wave.DataAvailable+=new MicrophoneCapture{buffered=buffered,owner=this}.OnDataAvailable;var stereo=new MonoToStereoSampleProvider(buffered.ToSampleProvider());voiceProcessor=new VoiceProcessorProvider(stereo,IsVoiceProcessorEnabled,GetVoicePreset,GetVoiceCustomBass,GetVoiceCustomPresence,GetVoiceCustomCompression,GetVoiceCustomGateDb);microphoneGain=new VolumeSampleProvider(voiceProcessor){Volume=0};micCapture=new MicCaptureProvider(microphoneGain);broadcastTap.MicFrame=GetMicLastFrame;broadcastTap.MicMonitorEnabled=IsMicMonitoring;mixer.AddMixerInput(micCapture);wave.StartRecording();microphone=wave;microphoneBuffer=buffered;}catch(Exception ex){Status.Text="Microphone error: "+ex.Message;StopMicrophone();}}
 /// <summary>
 /// Removes whichever provider was added to the mixer before clearing the references.
 /// </summary>

@@ -31,10 +31,10 @@ public partial class MainWindow : Window
         jingleConfig.Volume = Math.Clamp(jingleConfig.Volume, 0f, 1f);
 
         var root = new DockPanel { LastChildFill = true, Background = JinglePanel };
-        var top = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 6, 8, 4) };
-        DockPanel.SetDock(top, Dock.Bottom);
-        root.Children.Add(top);
-        top.Children.Add(new TextBlock
+        var toolbar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 6, 8, 4) };
+        DockPanel.SetDock(toolbar, Dock.Bottom);
+        root.Children.Add(toolbar);
+        toolbar.Children.Add(new TextBlock
         {
             Text = "PADS",
             Foreground = JingleText,
@@ -67,8 +67,8 @@ public partial class MainWindow : Window
                 RenderJinglePads();
             }
         };
-        top.Children.Add(count);
-        top.Children.Add(new TextBlock
+        toolbar.Children.Add(count);
+        toolbar.Children.Add(new TextBlock
         {
             Text = "VOLUME",
             Foreground = JingleText,
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
                 voice.Gain.Volume = jingleConfig.Volume;
             SaveJingleConfig();
         };
-        top.Children.Add(volume);
+        toolbar.Children.Add(volume);
         var stopAll = new Button
         {
             Content = "STOP ALL",
@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             Focusable = false
         };
         stopAll.Click += (_, _) => StopAllJingles();
-        top.Children.Add(stopAll);
+        toolbar.Children.Add(stopAll);
         jingleButtons = new WrapPanel { Margin = new Thickness(8) };
         root.Children.Add(new ScrollViewer
         {
@@ -521,8 +521,8 @@ public partial class MainWindow : Window
         {
             // The file is opened on each call just to read its length, and it is closed again at
             // once.
-            using var duration = new AudioFileReader(path);
-            return FormatJingleTime(elapsedSeconds) + " / " + FormatJingleTime(duration.TotalTime.TotalSeconds);
+            using var reader = new AudioFileReader(path);
+            return FormatJingleTime(elapsedSeconds) + " / " + FormatJingleTime(reader.TotalTime.TotalSeconds);
         }
         catch { return "00:00 / 00:00"; }
     }

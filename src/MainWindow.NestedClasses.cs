@@ -341,8 +341,8 @@ public partial class MainWindow : Window, IComponentConnector
 
     private sealed class BedWindowBuilder
     {
-        public SolidColorBrush white;
-        public SolidColorBrush panel;
+        public Brush white;
+        public Brush panel;
         public MainWindow owner;
         public ListBox library;
         public ComboBox auto;

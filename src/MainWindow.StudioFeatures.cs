@@ -224,17 +224,17 @@ public partial class MainWindow : Window
     void UpdateDuckGain()
     {
         var now=DateTime.UtcNow;
-        // Timer moze oddać okazję później; krok jest ograniczony do 100 ms.
+        // The timer may fire late, so the step is capped at 100 ms.
         double elapsedMs=Math.Clamp((now-lastDuckUpdateUtc).TotalMilliseconds,0,100);
         lastDuckUpdateUtc=now;
         // A 30% reduction gives a target gain of 0.7. With no ducking the target is 1.0.
         double target=ShouldDuck()?(1-Math.Clamp(settings.DuckReductionPercent,0,100)/100.0):1.0;
         // Attack applies while the gain is falling and release while it is rising.
-        double seconds=target<duckGain?Math.Clamp(settings.DuckAttackMs,0,4000):Math.Clamp(settings.DuckReleaseMs,100,10000);
+        double timeMs=target<duckGain?Math.Clamp(settings.DuckAttackMs,0,4000):Math.Clamp(settings.DuckReleaseMs,100,10000);
         // ln(100)/T makes the gap to the target shrink to 1% after T ms. Example: a 20 ms step
         // with T = 400 gives 1 - e^(-0.23), about 0.21 of the remaining gap. T = 0 jumps straight
         // to the target.
-        double factor=seconds<=0?1:1-Math.Exp(-elapsedMs*Math.Log(100)/seconds);
+        double factor=timeMs<=0?1:1-Math.Exp(-elapsedMs*Math.Log(100)/timeMs);
         duckGain+=(target-duckGain)*factor;
         // Near the target the gain snaps to it, so the curve settles instead of approaching it
         // forever.

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             var originalColumn = Grid.GetColumn(source);
             Grid.SetColumn(source, Grid.GetColumn(panel));
             Grid.SetColumn(panel, originalColumn);
-            SaveWorkbenchPreviewLayout();
+            SaveWorkbenchLayout();
         }), true);
     }
 
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         // here.
         foreach (var (key, panel) in dockingPanels)
             Grid.SetColumn(panel, originalDockColumns[key]);
-        SaveWorkbenchPreviewLayout();
+        SaveWorkbenchLayout();
     }
 
     private static string WorkspaceFolder => Path.Combine(
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "RadioStudio", "workbench-preview02.json");
 
-    private void InitializeWorkbenchPreview()
+    private void InitializeWorkbenchLayout()
     {
         try
         {
@@ -125,16 +125,16 @@ public partial class MainWindow : Window
         // The flag is set before saving so that the layout save below does not trigger a second
         // autosave, and so that LockedWindowClosing lets owned floating windows close while the
         // main window shuts down.
-        Closing += (_, _) => { isMainWindowClosing = true; SaveAutoWorkspace(); SaveWorkbenchPreviewLayout(); };
+        Closing += (_, _) => { isMainWindowClosing = true; SaveAutoWorkspace(); SaveWorkbenchLayout(); };
         // Saving again after Closed records the positions of floating windows that were closed
         // along with their owner after the Closing save had run.
-        Closed += (_, _) => SaveWorkbenchPreviewLayout();
+        Closed += (_, _) => SaveWorkbenchLayout();
     }
 
     private void RestoreAutoWorkspace()
     {
         // This runs only once per window lifetime, even if called again. It also opens the gate
-        // for autosaving in SaveWorkbenchPreviewLayout.
+        // for autosaving in SaveWorkbenchLayout.
         if (workspaceRestored)
             return;
         workspaceRestored = true;
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         catch (Exception) {}
     }
 
-    private void SaveWorkbenchPreviewLayout()
+    private void SaveWorkbenchLayout()
     {
         try
         {
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
 
         if (panel.Parent is not Grid parent)
             return;
-        var beside = Grid.GetColumn(panel);
+        var column = Grid.GetColumn(panel);
         var row = Grid.GetRow(panel);
         // The child index and margin are stored so DockPanelBack can reinsert the panel in the
         // same slot with its spacing. The floating window gets zero margin instead.
@@ -228,7 +228,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(12)
             }
         };
-        Grid.SetColumn(placeholder, beside);
+        Grid.SetColumn(placeholder, column);
         Grid.SetRow(placeholder, row);
         // The index is clamped because removing the panel shortens the list by one. For a panel
         // that was last of 5 children, index 4 equals the new Count 4, so this inserts at the end.
@@ -266,9 +266,9 @@ public partial class MainWindow : Window
             }
             // The size limits match MinWidth and MinHeight below 5000, so a corrupt file cannot
             // make an unusable window.
-            if (double.IsFinite(saved.Width) && saved.Width >= 320 && saved.Width < 5000)
+            if (double.IsFinite(saved.Width) && saved.Width >= window.MinWidth && saved.Width < 5000)
                 window.Width = saved.Width;
-            if (double.IsFinite(saved.Height) && saved.Height >= 250 && saved.Height < 5000)
+            if (double.IsFinite(saved.Height) && saved.Height >= window.MinHeight && saved.Height < 5000)
                 window.Height = saved.Height;
         }
         floatingPanels[key] = new FloatingPanel
@@ -306,7 +306,7 @@ public partial class MainWindow : Window
         parent.Children.Remove(floating.Placeholder);
         floating.Panel.Margin = floating.Margin;
         parent.Children.Insert(Math.Min(floating.Index, parent.Children.Count), floating.Panel);
-        SaveWorkbenchPreviewLayout();
+        SaveWorkbenchLayout();
     }
 
     private void FloatLibrary_Click(object sender, RoutedEventArgs e) => FloatPanel("library", LibraryPanel, "Music Library");
@@ -368,8 +368,8 @@ public partial class MainWindow : Window
         // Only size is restored for these windows; they always open centred on the owner.
         if (rememberedPanelPositions.TryGetValue(key, out var saved))
         {
-            if (double.IsFinite(saved.Width) && saved.Width >= 360 && saved.Width < 5000) window.Width = saved.Width;
-            if (double.IsFinite(saved.Height) && saved.Height >= 150 && saved.Height < 5000) window.Height = saved.Height;
+            if (double.IsFinite(saved.Width) && saved.Width >= window.MinWidth && saved.Width < 5000) window.Width = saved.Width;
+            if (double.IsFinite(saved.Height) && saved.Height >= window.MinHeight && saved.Height < 5000) window.Height = saved.Height;
         }
         dockFloatPanels[key] = (panel, parent, placeholder, window);
         window.Closing += LockedWindowClosing;
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
                 parent.Children.Remove(placeholder);
                 parent.Children.Insert(Math.Max(0, i), panel);
             }
-            SaveWorkbenchPreviewLayout();
+            SaveWorkbenchLayout();
         };
         window.Show();
     }

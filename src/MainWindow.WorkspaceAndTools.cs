@@ -75,7 +75,7 @@ public partial class MainWindow : Window
             layoutLocked = snapshot.Locked;
             LockLayoutMenu.IsChecked = layoutLocked;
             // Persists the layout that was just applied, while the flag is still set.
-            SaveWorkbenchPreviewLayout();
+            SaveWorkbenchLayout();
         }
         finally { changingWorkspace = false; }
     }
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         minutes.SetResourceReference(Control.ForegroundProperty, "ThemeForeground");
         minutes.SetResourceReference(Control.BorderBrushProperty, "ThemeAccent");
         // Shared by the start and stop handlers, so each start replaces the previous countdown.
-        DispatcherTimer? timer = null;
+        DispatcherTimer? countdownTimer = null;
         TimeSpan remaining = TimeSpan.Zero;
 
         var start = new Button { Content = "Start countdown", Margin = new Thickness(5) };
@@ -204,9 +204,9 @@ public partial class MainWindow : Window
 
             remaining = TimeSpan.FromMinutes(value);
             // Stops any running countdown so two timers never decrement the same value.
-            timer?.Stop();
-            timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-            timer.Tick += (_, _) =>
+            countdownTimer?.Stop();
+            countdownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            countdownTimer.Tick += (_, _) =>
             {
                 // Each tick removes one whole second. For example, 1.5 minutes is 90 seconds,
                 // which takes 90 ticks. An input of 0.01 minutes (0.6 s) finishes on the first
@@ -215,15 +215,15 @@ public partial class MainWindow : Window
                 if (remaining <= TimeSpan.Zero)
                 {
                     // Stops at zero or below, so the remaining time is never shown as negative.
-                    timer.Stop();
+                    countdownTimer.Stop();
                     countdown.Text = "Finished at " + DateTime.Now.ToString("HH:mm:ss");
                 }
                 else countdown.Text = "Remaining: " + remaining.ToString(@"hh\:mm\:ss");
             };
-            timer.Start();
+            countdownTimer.Start();
         };
 
-        stop.Click += (_, _) => { timer?.Stop(); countdown.Text = "Countdown stopped."; };
+        stop.Click += (_, _) => { countdownTimer?.Stop(); countdown.Text = "Countdown stopped."; };
 
         var row = new StackPanel { Orientation = Orientation.Horizontal };
         row.Children.Add(MonitorText("Minutes:"));
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         clockTimer.Start();
         clockTimersWindow = win;
         // Closing the window stops the wall-clock and countdown timers and clears the field.
-        win.Closed += (_, _) => { clockTimer?.Stop(); timer?.Stop(); clockTimersWindow = null; };
+        win.Closed += (_, _) => { clockTimer?.Stop(); countdownTimer?.Stop(); clockTimersWindow = null; };
         // Sets both clocks right away, so they are not blank until the first tick.
         localClock.Text = "Local Belgium: " + DateTime.Now.ToString("HH:mm:ss");
         utcClock.Text = "UTC: " + DateTime.UtcNow.ToString("HH:mm:ss");

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         ApplyVolumes();
         InitializeStudioFeatures();
         InitializeEqualizer();
-        InitializeWorkbenchPreview();
+        InitializeWorkbenchLayout();
         InitializeGridDocking();
         InitializeJinglePad();
         InitializeBedPlayer();
