@@ -43,7 +43,7 @@ void SaveRawMixerDiagnostic(float[] samples,int offset,int count){
                 // Samples are clamped before scaling, so out-of-range values still count as
                 // clipped above but are stored at full scale. 1.0 becomes 32767 and -1.0 becomes
                 // -32767.
-                short sample=(short)Math.Round(Math.Clamp(value,-1f,1f)*32767f);
+                short sample=(short)Math.Round(Math.Clamp(value,-1f,1f)*short.MaxValue);
                 // Each sample is stored as 16-bit little-endian, low byte first.
                 bytes[i*2]=(byte)sample;bytes[i*2+1]=(byte)(sample>>8);
             }
@@ -123,10 +123,10 @@ _= Task.Run(async()=>{
 try{
 icecastClient=new TcpClient();await icecastClient.ConnectAsync(host,serverPort,token);icecastClient.NoDelay=true;icecastClient.ReceiveTimeout=5000;icecastClient.SendTimeout=5000;var stream=icecastClient.GetStream();
 if(isShoutcast){
-    string stationName=ASCII(settings.StationName,"Broadcast Station");
-    string genreText=ASCII(settings.Genre,"Various");
-    string websiteText=ASCII(settings.WebsiteUrl,"");
-    string descriptionText=ASCII(settings.Description,"Radio Station");
+    string stationName=AsciiHeaderValue(settings.StationName,"Broadcast Station");
+    string genreText=AsciiHeaderValue(settings.Genre,"Various");
+    string websiteText=AsciiHeaderValue(settings.WebsiteUrl,"");
+    string descriptionText=AsciiHeaderValue(settings.Description,"Radio Station");
     // This protocol always authenticates with the fixed user name "source". The configured user is
     // ignored here.
     string encAuthAscii=Convert.ToBase64String(Encoding.ASCII.GetBytes("source:"+pass));
@@ -209,8 +209,8 @@ static string HeaderSafe(string value){return (value??"").Replace("\r","").Repla
 // Makes header values plain ASCII. Text is decomposed and combining marks are dropped, so "é"
 // becomes "e". Typographic dashes and quotes are mapped to ASCII, and any other non-ASCII
 // character becomes '?'. Empty input uses the fallback.
-static string ASCII(string s,string fallback){
-    string value=HeaderSafe((s??"")).Replace("|"," - ").Replace(";"," ").Replace("\t"," ");
+static string AsciiHeaderValue(string s,string fallback){
+    string value=HeaderSafe(s).Replace("|"," - ").Replace(";"," ").Replace("\t"," ");
     if(value.Length==0)value=fallback;
     value=value.Normalize(NormalizationForm.FormD);
     var sb=new StringBuilder();
@@ -225,7 +225,7 @@ async Task UpdateBroadcastMetadataAsync(){
     // The loudest playing deck by gain volume decides the title.
     var current=decks.Where(d=>d.Playing&&d.Song!=null).OrderByDescending(d=>d.Gain?.Volume??0).FirstOrDefault()?.Song;
     if(current==null)return;
-    string title=((string.IsNullOrWhiteSpace(current.Artist)?current.Title:current.Artist+" - "+current.Title)).Trim();
+    string title=(string.IsNullOrWhiteSpace(current.Artist)?current.Title:current.Artist+" - "+current.Title).Trim();
     // A zero-wait lock skips this update if another one is already running, and the state is
     // checked again once the lock is held.
     if(title.Length==0||title==lastMetadataSent||!await metadataLock.WaitAsync(0))return;

@@ -202,7 +202,7 @@ public partial class MainWindow
 
     private void RenderProgress(object? sender, EventArgs e)
     {
-        for (int deck = 0; deck < 2; deck++)
+        for (int deck = 0; deck < decks.Length; deck++)
         {
             if (decks[deck].Reader is not { } reader) continue;
             double elapsed = reader.CurrentTime.TotalSeconds;

@@ -154,9 +154,9 @@ public partial class MainWindow
     {
         if (shoutcast)
             return "SOURCE " + mount + " HTTP/1.0\r\nAuthorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("source:" + profile.Password)) +
-                "\r\nUser-Agent: RadioStudio/" + Assembly.GetExecutingAssembly().GetName().Version + "\r\nContent-Type: audio/mpeg\r\nAccept: */*\r\ns-name: " + ASCII(settings.StationName, "Broadcast Station") +
-                "\r\ns-description: " + ASCII(settings.Description, "Radio Station") + "\r\ns-genre: " + ASCII(settings.Genre, "Various") +
-                "\r\ns-bitrate: " + (profile.Bitrate <= 8 ? 8 : profile.Bitrate <= 16 ? 16 : 24) + "\r\ns-url: " + ASCII(settings.WebsiteUrl, "") + "\r\ns-public: 0\r\ns-pub: 0\r\n\r\n";
+                "\r\nUser-Agent: RadioStudio/" + Assembly.GetExecutingAssembly().GetName().Version + "\r\nContent-Type: audio/mpeg\r\nAccept: */*\r\ns-name: " + AsciiHeaderValue(settings.StationName, "Broadcast Station") +
+                "\r\ns-description: " + AsciiHeaderValue(settings.Description, "Radio Station") + "\r\ns-genre: " + AsciiHeaderValue(settings.Genre, "Various") +
+                "\r\ns-bitrate: " + (profile.Bitrate <= 8 ? 8 : profile.Bitrate <= 16 ? 16 : 24) + "\r\ns-url: " + AsciiHeaderValue(settings.WebsiteUrl, "") + "\r\ns-public: 0\r\ns-pub: 0\r\n\r\n";
         return "SOURCE " + mount + " HTTP/1.0\r\nAuthorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(profile.User + ":" + profile.Password)) +
             "\r\nContent-Type: audio/mpeg\r\nICE-Name: " + settings.StationName + "\r\nICE-Description: " + settings.Description + "\r\nICE-Genre: " + settings.Genre +
             "\r\nICE-Public: 0\r\nUser-Agent: RadioStudio\r\n\r\n";

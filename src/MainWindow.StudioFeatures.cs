@@ -18,7 +18,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using WaveFile = TagLib.File;
 
 namespace DalleRio;
 public partial class MainWindow : Window
@@ -118,7 +117,7 @@ public partial class MainWindow : Window
         // cleared before the database is closed.
         StopAllMultiEncoders();StopBroadcast();StopAllJingles();StopMicrophone();
         timer.Stop();searchTimer.Stop();CompositionTarget.Rendering-=RenderProgress;output.Stop();
-        for(int i=0;i<2;i++)ClearDeck(i);output.Dispose();db.Dispose();
+        for(int i=0;i<decks.Length;i++)ClearDeck(i);output.Dispose();db.Dispose();
     }
     private void MicWorkbenchWindow_Loaded(object sender,RoutedEventArgs e)
     {

@@ -155,11 +155,10 @@ namespace DalleRio
         /// <summary>Creates a settings dialog window with the shared Studio colours.</summary>
         private static Window NewSettingsWindow(string title, double height)
         {
-            var w = new Window { Title = title, Width = 550, Height = height, MinWidth = 450,
+            return new Window { Title = title, Width = 550, Height = height, MinWidth = 450,
                 WindowStartupLocation = WindowStartupLocation.CenterScreen,
                 Background = SettingsVisuals.Background, Foreground = SettingsVisuals.Foreground,
                 ResizeMode = ResizeMode.CanResize, ShowInTaskbar = false };
-            return w;
         }
         private static StackPanel NewSettingsPanel(Window win)
         {

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using to = System.TimeoutException;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using System.Collections.Concurrent;
@@ -15,7 +14,6 @@ using System.Windows.Threading;
 using TagLib;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using In = System.IO;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Directory = System.IO.Directory;

@@ -23,7 +23,6 @@ using StoreArtwork = System.Collections.Generic.List<(byte[] Data, string MimeTy
 using File = System.IO.File;
 using Path = System.IO.Path;
 using UserControl = System.Windows.Controls.UserControl;
-using UserControlNs = System.Windows.Controls.UserControl;
 namespace DalleRio;
 public partial class MainWindow : Window
 {

@@ -70,16 +70,16 @@ internal static class SettingsVisuals
     }
     private static Style ComboItemStyle()
     {
-        var behavior=new Style(typeof(ComboBoxItem));
-        behavior.Setters.Add(new Setter(Control.BackgroundProperty,new DynamicResourceExtension("ThemePanel")));
-        behavior.Setters.Add(new Setter(Control.ForegroundProperty,new DynamicResourceExtension("ThemeForeground")));
-        behavior.Setters.Add(new Setter(Control.PaddingProperty,new Thickness(9,6,9,6)));
-        behavior.Triggers.Add(new Trigger(){Property=ComboBoxItem.IsHighlightedProperty,Value=true,Setters=
+        var style=new Style(typeof(ComboBoxItem));
+        style.Setters.Add(new Setter(Control.BackgroundProperty,new DynamicResourceExtension("ThemePanel")));
+        style.Setters.Add(new Setter(Control.ForegroundProperty,new DynamicResourceExtension("ThemeForeground")));
+        style.Setters.Add(new Setter(Control.PaddingProperty,new Thickness(9,6,9,6)));
+        style.Triggers.Add(new Trigger(){Property=ComboBoxItem.IsHighlightedProperty,Value=true,Setters=
         {
             new Setter(Control.BackgroundProperty,new DynamicResourceExtension("ThemeSelection")),
             new Setter(Control.ForegroundProperty,new DynamicResourceExtension("ThemeForeground"))
         }});
-        return behavior;
+        return style;
     }
     private static ControlTemplate ComboTemplate()
     {

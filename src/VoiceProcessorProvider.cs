@@ -69,13 +69,13 @@ public sealed class VoiceProcessorProvider : ISampleProvider
         var clean = new float[2];
         // Walks one frame at a time; only the first two channels are processed, and any further
         // channels pass through unchanged.
-        for (int base0 = offset; base0 < offset + read; base0 += ch)
+        for (int frame = offset; frame < offset + read; frame += ch)
         {
             float peak = 0f;
             // Filter state arrays hold two slots, so the channel index must stay below 2.
             for (int c = 0; c < Math.Min(ch, 2); c++)
             {
-                int idx = base0 + c; if (idx >= offset + read) break;
+                int idx = frame + c; if (idx >= offset + read) break;
                 float x = buffer[idx];
                 float h = a * (hp[c] + x - prev[c]); hp[c] = h; prev[c] = x;
                 bass[c] += lb * (h - bass[c]); presence[c] += lp * (h - presence[c]); treble[c] += ht * (h - treble[c]);
@@ -105,7 +105,7 @@ public sealed class VoiceProcessorProvider : ISampleProvider
             gateGain += (targetGate > gateGain ? gateAttack : gateRelease) * (targetGate - gateGain);
             for (int c = 0; c < Math.Min(ch, 2); c++)
             {
-                int idx = base0 + c;
+                int idx = frame + c;
                 if (idx >= offset + read) break;
                 float y = clean[c] * gain * gateGain * makeup;
                 buffer[idx] = MathF.Tanh(y * 1.18f) * .95f; // drive: ~+1.4dB level, soft saturation
