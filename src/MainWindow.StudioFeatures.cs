@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         timer.Stop();searchTimer.Stop();CompositionTarget.Rendering-=RenderProgress;output.Stop();
         for(int i=0;i<decks.Length;i++)ClearDeck(i);output.Dispose();db.Dispose();
     }
-    private void MicWorkbenchWindow_Loaded(object sender,RoutedEventArgs e)
+    private void Window_Loaded(object sender,RoutedEventArgs e)
     {
         QuabenixWindow_Loaded(sender,e);
         InitializeMicDuckingWorkbench();
